@@ -18,6 +18,7 @@ namespace PelnoTix
 
         static int Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             try
             {
                 if (args.Length < 1)

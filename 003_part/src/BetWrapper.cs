@@ -188,7 +188,7 @@ namespace RateBusterBet.NET
                 //投票開始
                 try
                 {
-                    client.Win5BetAsync(0).Wait();
+                    client.Win5BetAsync(DateTime.Today).Wait();
 
                     if (client.Response.erc != "000")
                     {

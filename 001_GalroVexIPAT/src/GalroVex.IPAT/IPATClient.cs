@@ -11,11 +11,11 @@ namespace GalroVex.IPAT
 {
     public class IPATClient
     {
-        private const string inetIdPageUrl = "https://www.ipat.jra.go.jp/";
-        private const string loginPageUrl = "https://www.ipat.jra.go.jp/pw_080_i.cgi";
-        private const string ipatMainUrl = "https://www.ipat.jra.go.jp/2017/pw_890_i.cgi";
-        private const string ipatBetUrl = "https://www.ipat.jra.go.jp/2017/pw_891_i.cgi";
-        private const string ipatAccountUrl = "https://www.ipat.jra.go.jp/2017/pw_892_i.cgi";
+        private static string inetIdPageUrl => Environment.GetEnvironmentVariable("IPAT_URL") ?? "https://www.ipat.jra.go.jp/";
+        private static string loginPageUrl => inetIdPageUrl + "pw_080_i.cgi";
+        private static string ipatMainUrl => inetIdPageUrl + "2017/pw_890_i.cgi";
+        private static string ipatBetUrl => inetIdPageUrl + "2017/pw_891_i.cgi";
+        private static string ipatAccountUrl => inetIdPageUrl + "2017/pw_892_i.cgi";
         private const int betOneShotCount = 255;
         private const int win5OneShotCount = 255;
 
