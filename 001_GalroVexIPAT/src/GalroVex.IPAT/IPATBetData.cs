@@ -103,12 +103,8 @@ namespace GalroVex.IPAT
                     aite = _shikibetsu == 7 ? _uma2 : _uma3;
                     ichi = _hoshiki == 6 ? new[] { 0, 1 } : _hoshiki == 7 ? new[] { 0, 2 } : new[] { 1, 2 };
                 }
-                foreach (int[] jikuIchi in EnumIchi(ichi.Length, tousu))
+                foreach (int[] jikuIchi in _isMulti ? EnumIchi(ichi.Length, tousu) : new[] { ichi })
                 {
-                    if (!_isMulti && !jikuIchi.SequenceEqual(ichi))
-                    {
-                        continue;
-                    }
                     var chakujun = Enumerable.Repeat(aite, tousu).ToArray();
                     for (int i = 0; i < jikuIchi.Length; i++)
                     {
