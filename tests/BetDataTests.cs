@@ -69,8 +69,9 @@ public class BetDataTests
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "20261213,01,05,tan,normal,100,03\n20261213,02,05,waku,normal,200,3-5\n"
-            + "20261213,11,05,sanfuku,wheel12,100,01-02-030405\n20261213,11,05,santan,wheel2,100,07-0809,multi\n");
-        Assert.Equal(new[] { 100, 200, 300, 600 }, Program.ParseBetFile(path).Select(b => b.TotalAmount));
+            + "20261213,11,05,sanfuku,wheel12,100,01-02-030405\n20261213,11,05,santan,wheel2,100,07-0809,multi\n"
+            + "20261213,11,05,waku,formation,100,12-345\n");
+        Assert.Equal(new[] { 100, 200, 300, 600, 600 }, Program.ParseBetFile(path).Select(b => b.TotalAmount));
         File.WriteAllText(path, "20261213,01,05,sanren,normal,100,03\n");
         Assert.Throws<InvalidDataException>(() => Program.ParseBetFile(path).ToArray());
         File.Delete(path);

@@ -129,7 +129,6 @@ namespace PelnoTix
                         {
                             uma1 = uma[0];
                             uma2 = uma[1];
-                            uma3 = uma[2];
                         }
                         else if (hoshikiType == 2)
                         {
