@@ -5,7 +5,7 @@ namespace RateBusterBet.NET.Example
 {
     class Program
     {
-        //dotnet run --project 003_part/example -- INETID ID PASSWORD PARS
+        //dotnet run --project src/RateBusterBet.NET.Example -- INETID ID PASSWORD PARS
         static void Main(string[] args)
         {
             var wrapper = new BetWrapper(args[0], args[1], args[3], args[2]);
