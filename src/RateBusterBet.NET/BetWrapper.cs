@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using GalroVex.IPAT;
@@ -10,8 +9,6 @@ namespace RateBusterBet.NET
     public class BetWrapper
     {
         private IPATSetting _setting;
-
-        private FileStream _logFile;
 
         private List<bool> _resultFlags = new List<bool>();
         public List<bool> ResultFlags { get { return _resultFlags; } }
@@ -47,7 +44,7 @@ namespace RateBusterBet.NET
 
             _resultFlags.Clear();
             _kounyuKingaku = 0;
-            int beticount = parsedBets.Length;
+            int betCount = parsedBets.Length;
 
             while (i < parsedBets.Length)
             {
@@ -68,7 +65,7 @@ namespace RateBusterBet.NET
                 }
                 catch
                 {
-                    for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                    for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                     return 2; //解析エラー
                 }
 
@@ -79,7 +76,7 @@ namespace RateBusterBet.NET
 
                     if (!string.IsNullOrWhiteSpace(client.Error))
                     {
-                        for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                        for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                         return 1; //ログインエラー
                     }
                 }
@@ -96,7 +93,7 @@ namespace RateBusterBet.NET
                     if (client.Response.erc != "000")
                     {
                         Console.WriteLine(client.Error);
-                        for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                        for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                         return 3; //投票ページの送信に失敗
                     }
 
@@ -144,7 +141,7 @@ namespace RateBusterBet.NET
 
             _resultFlags.Clear();
             _kounyuKingaku = 0;
-            int beticount = parsedBets.Length;
+            int betCount = parsedBets.Length;
 
             while (i < parsedBets.Length)
             {
@@ -165,7 +162,7 @@ namespace RateBusterBet.NET
                 }
                 catch
                 {
-                    for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                    for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                     return 2; //解析エラー
                 }
 
@@ -176,7 +173,7 @@ namespace RateBusterBet.NET
 
                     if (!string.IsNullOrWhiteSpace(client.Error))
                     {
-                        for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                        for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                         return 1; //ログインエラー
                     }
                 }
@@ -193,7 +190,7 @@ namespace RateBusterBet.NET
                     if (client.Response.erc != "000")
                     {
                         Console.WriteLine(client.Error);
-                        for (int j = 0; j < beticount; j++) _resultFlags.Add(false);
+                        for (int j = 0; j < betCount; j++) _resultFlags.Add(false);
                         return 3; //投票ページの送信に失敗
                     }
 
@@ -263,7 +260,7 @@ namespace RateBusterBet.NET
             {
                 string line = betString.Substring(index * 72, 72);
 
-                string ninkiType = line.Substring(5, 2);
+                string race = line.Substring(5, 2);
 
                 //開催年月日
                 DateTime kaisaiNengappi = new DateTime(DateTime.Now.Year, int.Parse(line.Substring(1, 2)), int.Parse(line.Substring(3, 2)));
@@ -271,11 +268,11 @@ namespace RateBusterBet.NET
                 //競馬場
                 int keibajoCode = int.Parse(line.Substring(7, 2));
 
-                //馬券種
-                int baken = int.Parse(line.Substring(9, 1));
-
                 //購入方式
-                int hoshiki = int.Parse(line.Substring(10, 1));
+                int hoshiki = int.Parse(line.Substring(9, 1));
+
+                //馬券種
+                int baken = int.Parse(line.Substring(10, 1));
 
                 //金額
                 int kingaku = int.Parse(line.Substring(65, 5));
@@ -289,22 +286,22 @@ namespace RateBusterBet.NET
                 //第3指定
                 int[] daisan = GetUmabanArray(line.Substring(47, 18)).ToArray();
 
-                if (baken == 0)
+                if (hoshiki == 0)
                 {
-                    if (hoshiki == 3 || hoshiki == 4 || hoshiki == 5)
+                    if (baken == 3 || baken == 4 || baken == 5)
                     {
                         daiichi = new int[] { daiichi[0], daini[0] };
                     }
-                    else if (hoshiki == 7)
+                    else if (baken == 7)
                     {
                         daiichi = new int[] { daiichi[0], daini[0], daisan[0] };
                     }
                 }
-                else if (baken==3 || baken==4 || baken==5)
+                else if (hoshiki==3 || hoshiki==4 || hoshiki==5)
                 {
                     daini = daisan;
                 }
-                else if (baken==6 && hoshiki==7)
+                else if (hoshiki==6 && baken==7)
                 {
                     daiichi = new int[] { daiichi[0], daini[0] };
                     daini = daisan;
@@ -317,9 +314,9 @@ namespace RateBusterBet.NET
                 if (daisan.Length == 0)
                     daisan = null;
 
-                bool shimekiriFlag = line[71] == '1';
+                bool isMulti = line[71] == '1';
 
-                yield return new IPATBetData(ninkiType, keibajoCode, kaisaiNengappi, baken, hoshiki, kingaku, daiichi, daini, daisan, shimekiriFlag);
+                yield return new IPATBetData(race, keibajoCode, kaisaiNengappi, hoshiki, baken, kingaku, daiichi, daini, daisan, isMulti);
 
                 index++;
             }
