@@ -24,8 +24,8 @@ namespace PelnoTix
                     {
                         throw new InvalidDataException();
                     }
-                    int siba;
-                    if (!int.TryParse(splited[2], out siba))
+                    int keibajo;
+                    if (!int.TryParse(splited[2], out keibajo))
                     {
                         throw new InvalidDataException();
                     }
@@ -278,7 +278,7 @@ namespace PelnoTix
                     {
                         isMulti = true;
                     }
-                    yield return new IPATBetData(race, siba, date, hoshikiType, sikibetsu, kakeKin, uma1, uma2, uma3, isMulti);
+                    yield return new IPATBetData(race, keibajo, date, hoshikiType, sikibetsu, kakeKin, uma1, uma2, uma3, isMulti);
                 }
             }
         }
